@@ -5,7 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 internal static class WindowsPortableMaintenance {
-    internal const string PreparationMutex = @"Local\jService.Portable.Prepare";
+    internal const string PreparationMutex = @"Local\zalviNex.Portable.Prepare";
 
     internal static string Normalize(string path) {
         if (string.IsNullOrWhiteSpace(path) ||
@@ -126,11 +126,11 @@ internal static class WindowsPortableMaintenance {
     }
 
     /// <summary>
-    /// This reports true when a live jService process runs jService.exe from one of the given
+    /// This reports true when a live zalviNex process runs zalviNex.exe from one of the given
     /// folders. If a process cannot be inspected, it throws instead of reporting false.
     /// </summary>
     private static bool Running(string[] directories) {
-        Process[] processes = Process.GetProcessesByName("jService");
+        Process[] processes = Process.GetProcessesByName("zalviNex");
         bool found = false;
         try {
             foreach (Process candidate in processes) {
@@ -150,7 +150,7 @@ internal static class WindowsPortableMaintenance {
                 }
 
                 foreach (string directory in directories) {
-                    if (string.Equals(Normalize(path), Path.Combine(directory, "jService.exe"), StringComparison.OrdinalIgnoreCase)) {
+                    if (string.Equals(Normalize(path), Path.Combine(directory, "zalviNex.exe"), StringComparison.OrdinalIgnoreCase)) {
                         found = true;
                         break;
                     }
@@ -255,7 +255,7 @@ internal static class WindowsPortableMaintenance {
                 !int.TryParse(args[3], out ownerPid)) {
                 throw new InvalidOperationException("درخواست حذف نسخهٔ پرتابل معتبر نیست؛ حذف را از داخل برنامه انجام دهید.");
             }
-            string expected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"jService\Portable\App");
+            string expected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"zalviNex\Portable\App");
             string target = ValidateTarget(args[1], expected);
             int currentPid = Process.GetCurrentProcess().Id;
             // If it were given its own process ID, the tool would wait on itself until the

@@ -63,26 +63,26 @@ internal static class NetworkRecovery
     }
     private static void StopJService()
     {var directories=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-     foreach(string name in new[]{"jService","jservice_client","jservice-desktop"})
+     foreach(string name in new[]{"zalviNex","zalvinex_client","zalvinex-desktop"})
       foreach(Process process in Process.GetProcessesByName(name))
        using(process)
        {string directory=DirectoryOf(process);
-        // A directory counts only if it holds jService.exe or jservice_client.exe together with
-        // jservice-desktop.exe. The second pass kills only processes from these directories, so
+        // A directory counts only if it holds zalviNex.exe or zalvinex_client.exe together with
+        // zalvinex-desktop.exe. The second pass kills only processes from these directories, so
         // same-named programs elsewhere survive.
-        if(directory!=null&&(File.Exists(Path.Combine(directory,"jService.exe"))
-           ||File.Exists(Path.Combine(directory,"jservice_client.exe")))
-           &&File.Exists(Path.Combine(directory,"jservice-desktop.exe")))
+        if(directory!=null&&(File.Exists(Path.Combine(directory,"zalviNex.exe"))
+           ||File.Exists(Path.Combine(directory,"zalvinex_client.exe")))
+           &&File.Exists(Path.Combine(directory,"zalvinex-desktop.exe")))
          directories.Add(directory);
        }
-     foreach(string name in new[]{"jService","jservice_client","jservice-desktop","jservicecore","sing-box"})
+     foreach(string name in new[]{"zalviNex","zalvinex_client","zalvinex-desktop","zalvinexcore","sing-box"})
       foreach(Process process in Process.GetProcessesByName(name))
        using(process)
        {string directory=DirectoryOf(process);
         if(directory==null||!directories.Contains(directory))continue;
         try{if(!process.HasExited)
             {process.Kill();
-             if(!process.WaitForExit(5000))throw new InvalidOperationException("jService process did not stop");
+             if(!process.WaitForExit(5000))throw new InvalidOperationException("zalviNex process did not stop");
             }
         }catch(InvalidOperationException){if(!process.HasExited)throw;}
        }
@@ -104,7 +104,7 @@ internal static class NetworkRecovery
      catch{FwpmTransactionAbort0(engine);throw;}
      // Removal is verified using the role-0 keys only.
      if(Status(engine)!=0)throw new InvalidOperationException("Protection filters remain");
-     string directory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"jService","Windows");
+     string directory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"zalviNex","Windows");
      Directory.CreateDirectory(directory);
      File.WriteAllText(Path.Combine(directory,"emergency-recovery.flag"),DateTime.UtcNow.ToString("O"));
     }

@@ -72,9 +72,9 @@ internal static class WindowsUpdateInstaller {
                 }
             }
         }
-        string[] required = {"jService.exe", "jservice-desktop.exe", "jservice-recovery.exe", "jservice-update.exe", "jservice-maintenance.exe", "jservicecore.exe", "sing-box.exe", "jservice-network.dll", "flutter_windows.dll", "data/icudtl.dat", "data/app.so", "data/flutter_assets/AssetManifest.bin", "xray/geoip.dat", "xray/geosite.dat"};
+        string[] required = {"zalviNex.exe", "zalvinex-desktop.exe", "zalvinex-recovery.exe", "zalvinex-update.exe", "zalvinex-maintenance.exe", "zalvinexcore.exe", "sing-box.exe", "zalvinex-network.dll", "flutter_windows.dll", "data/icudtl.dat", "data/app.so", "data/flutter_assets/AssetManifest.bin", "xray/geoip.dat", "xray/geosite.dat"};
         foreach (string name in required) WindowsUpdateManifest.Require(File.Exists(Path.Combine(stage, name)), "بستهٔ ویندوز ناقص است.");
-        FileVersionInfo version = FileVersionInfo.GetVersionInfo(Path.Combine(stage, "jService.exe"));
+        FileVersionInfo version = FileVersionInfo.GetVersionInfo(Path.Combine(stage, "zalviNex.exe"));
         WindowsUpdateManifest.Require(version.FilePrivatePart > 0, "نسخهٔ فایل اجرایی معتبر نیست.");
     }
 
@@ -148,11 +148,11 @@ internal static class WindowsUpdateInstaller {
     }
 
     private static bool Launch(string target) {
-        using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(target, "jService.exe")) { UseShellExecute = true, WorkingDirectory = target }))
+        using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(target, "zalviNex.exe")) { UseShellExecute = true, WorkingDirectory = target }))
             return process != null && !process.WaitForExit(1500);
     }
 
-    internal static bool SwapPortable(string target, string stage, long build, Func<string, bool> launch, string mutexName = @"Local\jService.Portable.Prepare") {
+    internal static bool SwapPortable(string target, string stage, long build, Func<string, bool> launch, string mutexName = @"Local\zalviNex.Portable.Prepare") {
         using (Mutex mutex = new Mutex(false, mutexName)) {
             bool acquired = false;
             try {
@@ -160,7 +160,7 @@ internal static class WindowsUpdateInstaller {
                 catch (AbandonedMutexException) { acquired = true; }
                 WindowsUpdateManifest.Require(acquired, "آماده‌سازی نسخهٔ پرتابل هنوز مشغول است؛ دوباره تلاش کنید.");
                 RequireLocalPath(target);
-                string executable = Path.Combine(target, "jService.exe");
+                string executable = Path.Combine(target, "zalviNex.exe");
                 WindowsUpdateManifest.Require((File.GetAttributes(executable) & FileAttributes.ReparsePoint) == 0, "فایل اجرایی برنامه نباید پیوند باشد.");
                 int current = FileVersionInfo.GetVersionInfo(executable).FilePrivatePart;
                 // Another run already installed this build or a newer one, so there is no swap.
@@ -185,7 +185,7 @@ internal static class WindowsUpdateInstaller {
                 // The trailing separator is trimmed so the ".stage-" and ".previous-" names become
                 // sibling folders, not children.
                 string target = Path.GetFullPath(args[2]).TrimEnd(Path.DirectorySeparatorChar);
-                string executable = Path.Combine(target, "jService.exe");
+                string executable = Path.Combine(target, "zalviNex.exe");
                 // A drive root is never accepted as the install folder.
                 WindowsUpdateManifest.Require(target != Path.GetPathRoot(target).TrimEnd(Path.DirectorySeparatorChar) && File.Exists(executable), "پوشهٔ برنامه معتبر نیست.");
                 RequireLocalPath(target);
@@ -201,8 +201,8 @@ internal static class WindowsUpdateInstaller {
                     Extract(archive, stage);
                 }
                 // The staged build must equal the release build exactly.
-                WindowsUpdateManifest.Require(FileVersionInfo.GetVersionInfo(Path.Combine(stage, "jService.exe")).FilePrivatePart == release.Build, "نسخهٔ فایل با انتشار تطابق ندارد.");
-                string portableTarget = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "jService", "Portable", "App");
+                WindowsUpdateManifest.Require(FileVersionInfo.GetVersionInfo(Path.Combine(stage, "zalviNex.exe")).FilePrivatePart == release.Build, "نسخهٔ فایل با انتشار تطابق ندارد.");
+                string portableTarget = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zalviNex", "Portable", "App");
                 bool portable = string.Equals(target, portableTarget, StringComparison.OrdinalIgnoreCase);
                 if (!portable) RequireDedicatedInstall(target, stage);
                 output.WriteLine("ready");
