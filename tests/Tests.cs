@@ -54,8 +54,9 @@ internal static class Tests {
         var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
         ServerPort = ((IPEndPoint)server.LocalEndpoint).Port;
-        M(WindowsOwner.List(M(M(outbounds[0])["settings"])["vnext"])[0])["address"] = "127.0.0.1";
-        M(WindowsOwner.List(M(M(outbounds[0])["settings"])["vnext"])[0])["port"] = ServerPort;
+        var vnext = M(WindowsOwner.List(M(M(outbounds[0])["settings"])["vnext"])[0]);
+        vnext["address"] = "127.0.0.1";
+        vnext["port"] = ServerPort;
         Put("api/app/v1/ping", Ping);
         Put("api/app/v1/bootstrap", WindowsOwner.Encode(O("connection_policy", OwnerTests.Policy(now), "transport_policy", Transport(Endpoint("panel.zalvinex.example", "127.0.0.1")))));
         foreach (string subscription in new[] { "sub-1", "sub-off" }) {

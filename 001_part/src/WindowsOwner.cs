@@ -666,12 +666,11 @@ internal static class WindowsOwner {
     private static void Attempt(Dictionary<string, object> request, CancellationToken token, ref bool profile) {
         int generation = ConnectionGeneration;
         string mode = Text(request, "mode", "proxy");
-        var headers = Headers(request);
         WindowsDiagnostics.Stage("policy", mode);
-        var policy = ConnectionPolicy(headers, token);
+        var policy = ConnectionPolicy(Headers(request), token);
         WindowsDiagnostics.Stage("profile", mode);
         profile = true;
-        var snapshot = PanelJson("/api/app/v1/subscriptions/" + Uri.EscapeDataString(Text(request, "subscriptionId", "")) + "/connections", headers, token);
+        var snapshot = Profile(request, token);
         profile = false;
         var entry = SelectedEntry(snapshot, Text(request, "serverId", null));
         int port = LocalPort(request), socksPort = port;
@@ -703,6 +702,13 @@ internal static class WindowsOwner {
         }
         Require(ConnectionGeneration == generation, "اتصال لغو شد.");
         WindowsDiagnostics.Stage("connected", mode);
+    }
+
+    /// <summary>
+    /// The subscription's connections snapshot, fetched with the request's headers.
+    /// </summary>
+    private static Dictionary<string, object> Profile(Dictionary<string, object> request, CancellationToken token) {
+        return PanelJson("/api/app/v1/subscriptions/" + Uri.EscapeDataString(Text(request, "subscriptionId", "")) + "/connections", Headers(request), token);
     }
 
     /// <summary>
@@ -839,7 +845,7 @@ internal static class WindowsOwner {
     private static object Measure(Dictionary<string, object> request) {
         using (var timeout = new CancellationTokenSource(20000)) {
             string serverId = Text(request, "serverId", "");
-            var snapshot = PanelJson("/api/app/v1/subscriptions/" + Uri.EscapeDataString(Text(request, "subscriptionId", "")) + "/connections", Headers(request), timeout.Token);
+            var snapshot = Profile(request, timeout.Token);
             var entry = List(Value(snapshot, "connections")).Select(Map).FirstOrDefault(item => Text(item, "id", null) == serverId);
             Require(entry != null, "سرور در فهرست اشتراک نیست.");
             var outbounds = List(Value(entry, "outbounds"));
