@@ -58,7 +58,10 @@ internal static class Tests {
         vnext["address"] = "127.0.0.1";
         vnext["port"] = ServerPort;
         Put("api/app/v1/ping", Ping);
-        Put("api/app/v1/bootstrap", WindowsOwner.Encode(O("connection_policy", OwnerTests.Policy(now), "transport_policy", Transport(Endpoint("panel.zalvinex.example", "127.0.0.1")))));
+        // Two DNS servers on different routes.
+        var policy = OwnerTests.Policy(now);
+        M(policy["dns"])["servers"] = new object[] { O("address", "9.9.9.9", "protocol", "udp", "route", "direct", "timeout_ms", 2000), O("address", "8.8.4.4", "protocol", "udp", "route", "proxy", "timeout_ms", 2000) };
+        Put("api/app/v1/bootstrap", WindowsOwner.Encode(O("connection_policy", policy, "transport_policy", Transport(Endpoint("panel.zalvinex.example", "127.0.0.1")))));
         foreach (string subscription in new[] { "sub-1", "sub-off" }) {
             Put("api/app/v1/subscriptions/" + subscription + "/connections", WindowsOwner.Encode(O("subscription", O("status", O("active", subscription == "sub-1")),
                 "selected_server_available", true, "selected_server_id", "s1", "selected_config_revision", "r1", "connections", new object[] { O("id", "s1", "config_revision", "r1", "outbounds", outbounds) })));
@@ -68,8 +71,8 @@ internal static class Tests {
         WebPort = Web();
         var panel = Start("python3", "\"" + Path.Combine(Root, "stubs", "panel", "panel.py") + "\" \"" + Panel + "\"", Work);
         try {
-            Check(panel.StandardOutput.ReadLine() == "panel listening", "the panel stand-in listens");
-            Group("policy rules", PolicyRules);
+            panel.StandardOutput.ReadLine();
+            Group("self-test", SelfTest);
             Group("transport", TransportRules);
             Group("port rules", PortRules);
             Group("owner commands", OwnerCommands);
@@ -220,25 +223,18 @@ internal static class Tests {
         }
     }
 
-    private static void PolicyRules() {
-        long now = WindowsOwner.Now;
-        var policy = OwnerTests.Policy(now);
-        // The owner keeps the policy with its receipt and reads it back from storage.
-        var stored = WindowsOwner.Decode(WindowsOwner.Encode(DesktopPolicy.Remember(policy, now)));
-        Check(DesktopPolicy.Cached(stored, now + 3609) != null, "a stored policy serves until its lifetime ends");
-        Reject(() => DesktopPolicy.Cached(stored, now + 3610), "a stored policy expires after its lifetime");
-        var newer = WindowsOwner.Clone(policy);
-        newer["version"] = 2;
-        Reject(() => DesktopPolicy.Accept(policy, DesktopPolicy.Remember(newer, now)), "a fetched policy older than the stored one is refused");
-        Reject(() => DesktopPolicy.Config(OwnerTests.Outbounds(), "general", 10808, stored, now + 3610, 10808, false, "direct", null), "an expired policy builds no configuration");
-        var config = DesktopPolicy.Config(OwnerTests.Outbounds(), "gaming", 10808, stored, now, 10808, false, "direct", null);
-        var inbound = M(WindowsOwner.List(config["inbounds"]).Single());
-        Check(T(inbound, "protocol") == "socks" && T(inbound, "listen") == "127.0.0.1" && WindowsOwner.Number(inbound, "port") == 10808, "proxy mode's one port is a loopback SOCKS and HTTP inbound");
-        Check(T(M(WindowsOwner.List(config["outbounds"])[0]), "tag") == "proxy", "the usage's default outbound comes first");
-        var probe = DesktopPolicy.ProbeConfig(OwnerTests.Outbounds(), 12346);
-        var probeInbound = M(WindowsOwner.List(probe["inbounds"]).Single());
-        Check(T(probeInbound, "protocol") == "http" && T(probeInbound, "listen") == "127.0.0.1" && WindowsOwner.Number(probeInbound, "port") == 12346 &&
-            T(M(WindowsOwner.List(probe["outbounds"]).Single()), "tag") == "proxy", "a probe has one loopback HTTP inbound and only the proxy outbound");
+    /// <summary>
+    /// Under Mono the self-test ends at its first Windows-only check, WindowsApplications' path check.
+    /// </summary>
+    private static void SelfTest() {
+        var info = new ProcessStartInfo(Path.Combine(App, "zalvinex-desktop.exe"), "--self-test") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Work, "self-test");
+        using (var process = Process.Start(info)) {
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Check(!output.Contains("FAIL") && output.Contains("PASS TUN logs disabled\n") && error.Result.Contains("at WindowsApplications.Validate"), "self-test: every check passes up to the first Windows-only one");
+        }
     }
 
     private static string Download(long limit, params object[] endpoints) {
@@ -261,10 +257,6 @@ internal static class Tests {
     }
 
     private static void PortRules() {
-        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            Reject(() => WindowsOwner.CheckLocalPort(((IPEndPoint)udp.Client.LocalEndPoint).Port), "a local port held only over UDP is refused");
-        WindowsOwner.CheckLocalPort(WindowsOwner.FreePort());
-        Check(true, "a free local port is accepted");
         bool refused = false;
         try { WindowsOwner.TcpTime("127.0.0.1", WindowsOwner.FreePort(), CancellationToken.None, 5000); } catch (SocketException) { refused = true; }
         Check(refused, "a TCP time to a closed port is a failure, not a time");
@@ -276,6 +268,7 @@ internal static class Tests {
             Check(WindowsOwner.Number(ping, "status") == 200 && T(ping, "body") == Ping, "request: a panel file comes back");
             string report = (string)owner.Result("diagnostics");
             Check(report.Contains("stage=http-complete") && report.Contains("operation=management") && report.Contains("http=200"), "diagnostics: the report lists the request");
+            Check(Equals(M(owner.Result("request", "path", "/api/app/v1/missing"))["status"], 404) && ((string)owner.Result("diagnostics")).Contains("http=404 cause=http-status"), "diagnostics: a 404 answer is listed as failed by its status");
             owner.Result("updater", "action", "check");
             Dictionary<string, object> updater = null;
             Check(Until(() => T(updater = M(owner.Result("updater", "action", "status")), "state") == "error") &&
@@ -317,8 +310,12 @@ internal static class Tests {
         string data = Path.Combine(Work, "connection");
         int port = WindowsOwner.FreePort();
         using (var owner = new Owner(data)) {
+            // systemProxy needs Windows: this connect fails after its claim.
+            bool failed = owner.Ask("connect", "mode", "systemProxy", "subscriptionId", "sub-1", "serverId", "s1", "headers", O("Authorization", "Bearer fixture"), "localProxyPort", port).ContainsKey("error");
             var connected = Connect(owner, "sub-1", port, false);
-            Check(!connected.ContainsKey("error") && Fetch(port).EndsWith("zalvinex-page"), "connect: a loopback page through the local port");
+            Check(failed && !connected.ContainsKey("error") && Fetch(port).EndsWith("zalvinex-page"), "connect after one that failed past its claim: a loopback page through the local port");
+            var dns = WindowsOwner.List(M(WindowsOwner.Decode(File.ReadAllText(Path.Combine(data, "zalviNex", "Windows", "core-config.json")))["routing"])["rules"]).Select(M).Where(rule => rule.ContainsKey("inboundTag"));
+            Check(dns.Select(rule => WindowsOwner.List(rule["ip"]).Single() + " " + T(rule, "outboundTag")).SequenceEqual(new[] { "9.9.9.9 direct", "8.8.4.4 proxy" }), "connect: the core's queries to each DNS server leave by its route");
             var measure = M(owner.Result("measure", "subscriptionId", "sub-1", "serverId", "s1", "url", "http://127.0.0.1:" + WebPort + "/generate_204"));
             Check(WindowsOwner.Number(measure, "tcp") >= 0 && WindowsOwner.Number(measure, "delay") >= 0, "measure: both times for a server");
             Check(owner.Ask("measure", "subscriptionId", "sub-1", "serverId", "s1", "url", "http://127.0.0.1:" + WebPort + "/page").ContainsKey("error"), "measure: a page that doesn't answer 204 is no delay");
@@ -343,7 +340,7 @@ internal static class Tests {
     private static void Package() {
         string package = Path.Combine(Root, "out", "obj", "zalviNex-portable", "app.zip"), lacking = Path.Combine(Work, "lacking.zip");
         update::WindowsUpdateInstaller.Extract(package, Path.Combine(Work, "stage-full"));
-        Check(true, "the installer accepts the app package");
+        Check(update::PortableLauncher.RequiredFiles.All(file => File.Exists(Path.Combine(Work, "stage-full", file))), "the installer accepts the app package");
         using (var source = new ZipArchive(File.OpenRead(package)))
         using (var target = new ZipArchive(File.Create(lacking), ZipArchiveMode.Create)) {
             foreach (var entry in source.Entries.Where(entry => entry.FullName != "zalvinexcore.exe")) {

@@ -83,8 +83,6 @@ internal static class DesktopPolicy {
             OneOf(WindowsOwner.Text(server, "route", ""), Routes);
             WindowsOwner.Require(WindowsOwner.Number(server, "timeout_ms") > 0, "مهلت DNS سیاست اتصال معتبر نیست.");
         }
-        // The core's own DNS queries leave by one routing rule, so every server shares its route.
-        WindowsOwner.Require(servers.Select(server => WindowsOwner.Text(server, "route", "")).Distinct().Count() == 1, "مسیر سرورهای DNS یکسان نیست.");
         OneOf(WindowsOwner.Text(dns, "query_strategy", ""), new[] { "UseIP", "UseIPv4", "UseIPv6" });
         var routing = WindowsOwner.Map(Field(policy, "routing"));
         OneOf(WindowsOwner.Text(routing, "domain_strategy", ""), new[] { "AsIs", "IPIfNonMatch", "IPOnDemand" });
@@ -207,7 +205,7 @@ internal static class DesktopPolicy {
     /// <summary>
     /// The core's configuration: loopback inbounds (one mixed SOCKS inbound when both ports are
     /// equal, no SOCKS inbound for port 0), the usage's default outbound first, and the rules: the
-    /// core's DNS by the policy's route, loopback direct, DNS dispatch, then either the panel's
+    /// core's DNS by each server's route, loopback direct, DNS dispatch, then either the panel's
     /// destination rules in order or the filter IPs, film exception and Iran routes.
     /// </summary>
     internal static Dictionary<string, object> Config(object[] outbounds, string usage, int httpPort, Dictionary<string, object> policy, long now, int socksPort, bool fakeDns, string iran, object[] destinationRules) {
@@ -229,11 +227,11 @@ internal static class DesktopPolicy {
         // The core sends unmatched traffic to its first outbound.
         string fallback = WindowsOwner.Text(mode, "default", "");
         var ordered = list.OrderBy(outbound => WindowsOwner.Text(outbound, "tag", "") == fallback ? 0 : 1).ToArray();
-        var rules = new List<object> {
-            WindowsOwner.Obj("type", "field", "inboundTag", new object[] { "dns-internal" }, "outboundTag", WindowsOwner.Text(servers[0], "route", "")),
-            WindowsOwner.Obj("type", "field", "ip", new object[] { "127.0.0.0/8", "::1/128" }, "outboundTag", "direct"),
-            WindowsOwner.Obj("type", "field", "port", 53, "outboundTag", "dns-out")
-        };
+        // The core's own DNS queries to each server leave by that server's route.
+        var rules = servers.Select(server => (object)WindowsOwner.Obj("type", "field", "inboundTag", new object[] { "dns-internal" },
+            "ip", new object[] { WindowsOwner.Text(server, "address", "") }, "outboundTag", WindowsOwner.Text(server, "route", ""))).ToList();
+        rules.Add(WindowsOwner.Obj("type", "field", "ip", new object[] { "127.0.0.0/8", "::1/128" }, "outboundTag", "direct"));
+        rules.Add(WindowsOwner.Obj("type", "field", "port", 53, "outboundTag", "dns-out"));
         if (destinationRules != null) {
             foreach (object rule in destinationRules) {
                 var copy = WindowsOwner.Clone(WindowsOwner.Map(rule));

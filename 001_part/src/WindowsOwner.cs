@@ -271,7 +271,7 @@ internal static class WindowsOwner {
                         CopyBody(tls, output, fields.TryGetValue("Content-Length", out field) ? long.Parse(field) : -1, limit, progress, ref total);
                     }
                     timing.Advance("complete");
-                    timing.End(null);
+                    timing.End(code >= 400 ? new InvalidOperationException("سرور پاسخ معتبر نداد (کد " + code + ").") : null);
                     return code;
                 }
             }
@@ -338,9 +338,10 @@ internal static class WindowsOwner {
                     for (string line; (line = ReadLine(stream)).Length > 0; )
                         if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = long.Parse(line.Substring(15).Trim());
                     CopyBody(stream, Stream.Null, length, 65536, null, ref total);
-                    samples.Add(clock.ElapsedMilliseconds);
+                    long elapsed = clock.ElapsedMilliseconds;
+                    samples.Add(elapsed);
                     statuses.Add(status.Length > 1 ? status[1] : "");
-                    if (sample != null) sample(index, clock.ElapsedMilliseconds);
+                    if (sample != null) sample(index, elapsed);
                 }
             } catch (Exception) when (token.IsCancellationRequested) {
                 throw new OperationCanceledException(token);
@@ -610,8 +611,10 @@ internal static class WindowsOwner {
         int parent = (int)Number(request, "parent");
         WindowsBrowserAuth.UnregisterIfOwned(Home);
         // Trimmed, because a backslash before the closing quote would escape it.
-        string home = Home.TrimEnd(Path.DirectorySeparatorChar);
-        Process.Start(new ProcessStartInfo(Path.Combine(home, "zalvinex-maintenance.exe"), "--remove \"" + home + "\" " + parent + " " + Process.GetCurrentProcess().Id) { UseShellExecute = false, CreateNoWindow = true }).Dispose();
+        string home = Home.TrimEnd(Path.DirectorySeparatorChar), tool = Path.Combine(DirectoryPath, "zalvinex-maintenance.exe");
+        // A copy outside the app folder, started there, so the folder it removes holds no running program or current folder.
+        File.Copy(Path.Combine(home, "zalvinex-maintenance.exe"), tool, true);
+        Process.Start(new ProcessStartInfo(tool, "--remove \"" + home + "\" " + parent + " " + Process.GetCurrentProcess().Id) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = DirectoryPath }).Dispose();
         return true;
     }
 
@@ -654,7 +657,8 @@ internal static class WindowsOwner {
                 }
             }
             if (token.IsCancellationRequested || !RetryableConnectionFailure(profile, failure) || !CanReconnect(attempt) || token.WaitHandle.WaitOne(RetryDelay(attempt) * 1000)) {
-                // A disconnect has already left the state idle.
+                // A new generation, so a later connect can claim; a disconnect has already left the state idle.
+                CancelConnectionIntent(false);
                 Require(!token.IsCancellationRequested, "اتصال لغو شد.");
                 Changed("idle");
                 throw failure is InvalidOperationException ? failure : new InvalidOperationException("اتصال برقرار نشد؛ اینترنت را بررسی و دوباره تلاش کنید.", failure);
@@ -828,11 +832,12 @@ internal static class WindowsOwner {
                     token = Intent.Token;
                 }
                 Changed("connecting");
-                try { Teardown(reason); } catch (Exception) { }
             }
             try {
-                CancelConnectionIntent(false);
+                // Before the teardown, whose WindowsTun.Stop resets the interface this wait reads.
                 while (Text(request, "mode", "") == "vpn" && !WindowsTun.PhysicalNetworkAvailable()) Require(!token.WaitHandle.WaitOne(1000), "اتصال لغو شد.");
+                lock (Switch) { try { Teardown(reason); } catch (Exception) { } }
+                CancelConnectionIntent(false);
                 Establish(request, token, reason);
             } catch (Exception) { }
         }
