@@ -274,7 +274,7 @@ internal static class OwnerTests {
     } finally{listener.Stop();}
     var cancelled=new CancellationTokenSource(); cancelled.Cancel();
     bool rejectedMeasurement=false;
-    try{WindowsOwner.TcpTime("127.0.0.1",1,cancelled.Token,-1);}catch{rejectedMeasurement=true;}
+    try{WindowsOwner.TcpTime("127.0.0.1",1,cancelled.Token,-1);}catch(OperationCanceledException){rejectedMeasurement=true;}
     Check(rejectedMeasurement,"cancelled TCP cannot report success");
     cancelled.Dispose();
     DelayProbeTest(204);DelayProbeTest(302);

@@ -24,7 +24,9 @@ internal static class SystemProxy {
     private static Dictionary<string, object> Applied;
     private static Process Watcher;
 
-    [StructLayout(LayoutKind.Sequential)]
+    // The native value is a union with a FILETIME, so an entry takes 12 bytes in a 32-bit process.
+    // Size is only a minimum: a 64-bit process keeps its 16.
+    [StructLayout(LayoutKind.Sequential, Size = 12)]
     private struct Option { internal int Id; internal IntPtr Value; }
     [StructLayout(LayoutKind.Sequential)]
     private struct OptionList { internal int Size; internal IntPtr Connection; internal int Count; internal int Error; internal IntPtr Options; }

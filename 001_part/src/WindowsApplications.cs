@@ -16,7 +16,7 @@ internal static class WindowsApplications {
         WindowsOwner.Require(items.Length <= 256, "حداکثر ۲۵۶ برنامه انتخاب کنید.");
         return items.Select(item => {
             var path = item as string;
-            WindowsOwner.Require(path != null && path.Length <= 32760 && Path.IsPathRooted(path) && !path.StartsWith("\\\\") && path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase), "مسیر فایل اجرایی برنامه معتبر نیست.");
+            WindowsOwner.Require(path != null && path.Length <= 32760 && Path.IsPathRooted(path) && !path.Replace('/', '\\').StartsWith("\\\\") && path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase), "مسیر فایل اجرایی برنامه معتبر نیست.");
             return Path.GetFullPath(path);
         }).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     }

@@ -118,7 +118,7 @@ internal static class NetworkRecovery
       if(!check&&!elevated)
       {if(silent)return 2;
        var start=new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
-       {UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden};
+       {UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden,Arguments=string.Join(" ",args)};
        Process.Start(start);return 0;
       }
       // The delay must be 30 to 300 seconds; otherwise exit code 3.

@@ -199,23 +199,30 @@ static class PortableLauncher {
         string stage = target + ".stage-" + Guid.NewGuid().ToString("N");
         CheckPath(stage);
         Directory.CreateDirectory(Path.GetDirectoryName(target));
-        using (var archive = openArchive()) {
-            WindowsUpdateManifest.Require(archive != null && archive.CanSeek && archive.CanRead, "بستهٔ پرتابل خوانده نشد.");
-            WindowsUpdateManifest.Require(string.Equals(Hash(archive), archiveHash, StringComparison.OrdinalIgnoreCase), "بستهٔ پرتابل معتبر نیست.");
-            // Hashing reads to the end, so the stream is rewound before extraction.
-            archive.Position = 0;
-            WindowsUpdateInstaller.Extract(archive, stage);
+        try {
+            using (var archive = openArchive()) {
+                WindowsUpdateManifest.Require(archive != null && archive.CanSeek && archive.CanRead, "بستهٔ پرتابل خوانده نشد.");
+                WindowsUpdateManifest.Require(string.Equals(Hash(archive), archiveHash, StringComparison.OrdinalIgnoreCase), "بستهٔ پرتابل معتبر نیست.");
+                // Hashing reads to the end, so the stream is rewound before extraction.
+                archive.Position = 0;
+                WindowsUpdateInstaller.Extract(archive, stage);
+            }
+            // The unpacked executable must report exactly the build named in the metadata.
+            WindowsUpdateManifest.Require(CachedBuild(stage) == build, "نسخهٔ فایل اجرایی با بستهٔ پرتابل تطابق ندارد.");
+            // Extraction takes time, so the running check is repeated before replacing anything.
+            WindowsUpdateManifest.Require(!running(target), "برنامه باز شد؛ از Tray خروج کامل بزنید و دوباره تلاش کنید.");
+            // If the target already reached this build meanwhile, the existing copy is kept.
+            if (CachedBuild(target) >= build) return target;
+            CheckPath(target);
+            if (Directory.Exists(target)) WindowsUpdateInstaller.Swap(target, stage, path => true, null);
+            else { Directory.Move(stage, target); WindowsUpdateInstaller.RefreshIcons(); }
+            return target;
+        } finally {
+            // After a move into place the stage is gone; otherwise it is removed, so unpacked copies
+            // do not pile up when a check fails or the target is kept.
+            try { if (Directory.Exists(stage)) Directory.Delete(stage, true); }
+            catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
-        // The unpacked executable must report exactly the build named in the metadata.
-        WindowsUpdateManifest.Require(CachedBuild(stage) == build, "نسخهٔ فایل اجرایی با بستهٔ پرتابل تطابق ندارد.");
-        // Extraction takes time, so the running check is repeated before replacing anything.
-        WindowsUpdateManifest.Require(!running(target), "برنامه باز شد؛ از Tray خروج کامل بزنید و دوباره تلاش کنید.");
-        // If the target already reached this build meanwhile, the existing copy is kept.
-        if (CachedBuild(target) >= build) return target;
-        CheckPath(target);
-        if (Directory.Exists(target)) WindowsUpdateInstaller.Swap(target, stage, path => true, null);
-        else { Directory.Move(stage, target); WindowsUpdateInstaller.RefreshIcons(); }
-        return target;
     }
     internal static Form FailureDialog(Exception error) {
         var dialog = new Form {
