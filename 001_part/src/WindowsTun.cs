@@ -61,11 +61,9 @@ internal static class WindowsTun {
     /// open; only CloseJob releases it.
     /// </summary>
     internal static void ProtectChild(Process child) {
-        bool lockTaken = false;
-        try {
-            Monitor.Enter(JobLock, ref lockTaken);
+        lock (JobLock) {
             if (Job == IntPtr.Zero) {
-                Job = WindowsTun.CreateJobObject(IntPtr.Zero, null);
+                Job = CreateJobObject(IntPtr.Zero, null);
                 WindowsOwner.Require(Job != IntPtr.Zero, "حفاظت پردازش هسته ایجاد نشد.");
                 var limits = new ExtendedLimit();
                 limits.Basic.Flags = 0x00002000;
@@ -75,11 +73,11 @@ internal static class WindowsTun {
                 var pointer = Marshal.AllocHGlobal(size);
                 try {
                     Marshal.StructureToPtr(limits, pointer, false);
-                    WindowsOwner.Require(WindowsTun.SetInformationJobObject(Job, 9, pointer, (uint)size), "حفاظت پردازش هسته تنظیم نشد.");
+                    WindowsOwner.Require(SetInformationJobObject(Job, 9, pointer, (uint)size), "حفاظت پردازش هسته تنظیم نشد.");
                 } finally { Marshal.FreeHGlobal(pointer); }
             }
-            WindowsOwner.Require(WindowsTun.AssignProcessToJobObject(Job, child.Handle), "پردازش هسته محافظت نشد.");
-        } finally { if (lockTaken) { Monitor.Exit(JobLock); } }
+            WindowsOwner.Require(AssignProcessToJobObject(Job, child.Handle), "پردازش هسته محافظت نشد.");
+        }
     }
     /// <summary>
     /// Throws unless running elevated. The interface Windows would pick to reach an outside address
@@ -100,7 +98,7 @@ internal static class WindowsTun {
         PhysicalInterface = adapter.Name;
         // Recorded so the availability check only demands a gateway when one existed at Prepare
         // time.
-        PhysicalHadGateway = WindowsTun.HasIPv4Gateway(adapter.GetIPProperties());
+        PhysicalHadGateway = HasIPv4Gateway(adapter.GetIPProperties());
     }
     private static bool HasIPv4Gateway(IPInterfaceProperties properties) {
         return properties.GatewayAddresses.Any(gateway => gateway.Address.AddressFamily == AddressFamily.InterNetwork && !gateway.Address.Equals(IPAddress.Any));
@@ -168,7 +166,7 @@ internal static class WindowsTun {
         };
         Tunnel = Process.Start(info);
         try {
-            WindowsTun.ProtectChild(Tunnel);
+            ProtectChild(Tunnel);
             // Both redirected streams are read and discarded; if left unread, a full pipe could
             // block the engine.
             Tunnel.OutputDataReceived += (s, e) => { };
@@ -181,19 +179,18 @@ internal static class WindowsTun {
             while (clock.ElapsedMilliseconds < 10000) {
                 requireCurrent();
                 WindowsOwner.Require(!Tunnel.HasExited, "موتور VPN شروع نشد؛ دسترسی مدیر و تداخل VPN دیگر را بررسی کنید.");
-                var active = NetworkInterface.GetAllNetworkInterfaces().Any(x => x.Name == "zalviNex-TUN" && x.OperationalStatus == OperationalStatus.Up);
-                if (active) {
-                    System.Threading.Thread.Sleep(300);
+                if (NetworkInterface.GetAllNetworkInterfaces().Any(x => x.Name == "zalviNex-TUN" && x.OperationalStatus == OperationalStatus.Up)) {
+                    Thread.Sleep(300);
                     // Checked again because the caller's state may have changed during the pause.
                     // The DNS flush then drops names resolved before the route change.
                     requireCurrent();
-                    WindowsOwner.Require(WindowsTun.DnsFlushResolverCache(), "پاک‌سازی کش DNS پس از تغییر شبکه انجام نشد.");
+                    WindowsOwner.Require(DnsFlushResolverCache(), "پاک‌سازی کش DNS پس از تغییر شبکه انجام نشد.");
                     return;
                 }
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
             WindowsOwner.Require(false, "رابط VPN در زمان مجاز آماده نشد.");
-        } catch { WindowsTun.Stop(); throw; }
+        } catch { Stop(); throw; }
     }
     /// <summary>
     /// Can be called repeatedly, since each step checks its own state. Kill waits at most 5 s.
@@ -204,7 +201,7 @@ internal static class WindowsTun {
             try { if (!Tunnel.HasExited) { Tunnel.Kill(); Tunnel.WaitForExit(5000); } }
             finally { Tunnel.Dispose(); Tunnel = null; }
         }
-        if (InterfaceIndex != 0) { WindowsTun.DnsFlushResolverCache(); }
+        if (InterfaceIndex != 0) { DnsFlushResolverCache(); }
         InterfaceIndex = 0;
         if (ConfigPath != null) { File.Delete(ConfigPath); ConfigPath = null; }
     }
