@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.IO;
@@ -33,7 +34,7 @@ internal static class WindowsKillSwitch {
         WindowsOwner.Require(WindowsTun.Administrator, "برای محافظت هنگام قطع، برنامه را با دسترسی مدیر باز کنید.");
         uint index = 0;
         if (tunnelReady) {
-            var tunnel = System.Linq.Enumerable.SingleOrDefault(NetworkInterface.GetAllNetworkInterfaces(), x => x.Name == "zalviNex-TUN" && x.OperationalStatus == OperationalStatus.Up);
+            var tunnel = NetworkInterface.GetAllNetworkInterfaces().SingleOrDefault(x => x.Name == "zalviNex-TUN" && x.OperationalStatus == OperationalStatus.Up);
             WindowsOwner.Require(tunnel != null, "رابط VPN برای محافظت آماده نیست.");
             index = checked((uint)tunnel.GetIPProperties().GetIPv4Properties().Index);
         }
