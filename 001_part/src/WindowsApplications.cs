@@ -30,9 +30,9 @@ internal static class WindowsApplications {
         foreach (var hive in new[] { Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryHive.LocalMachine }) {
             foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 }) {
                 using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
-                using (var clients = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths")) {
-                    if (clients == null) { continue; }
-                    foreach (var name in clients.GetSubKeyNames()) { using (var app = clients.OpenSubKey(name)) { var path = app == null ? null : app.GetValue(null) as string; if (path != null) { candidates.Add(Environment.ExpandEnvironmentVariables(path.Trim('"'))); } } }
+                using (var appPaths = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths")) {
+                    if (appPaths == null) { continue; }
+                    foreach (var name in appPaths.GetSubKeyNames()) { using (var app = appPaths.OpenSubKey(name)) { var path = app == null ? null : app.GetValue(null) as string; if (path != null) { candidates.Add(Environment.ExpandEnvironmentVariables(path.Trim('"'))); } } }
                 }
             }
         }

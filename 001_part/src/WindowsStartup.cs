@@ -84,13 +84,13 @@ static class WindowsStartup
     /// </summary>
     internal static Dictionary<string, object> Describe(string home, object command)
     {
-        var enabled = false;
-        var parsed = command is string && Matches(home, (string)command, out enabled);
+        var startInTray = false;
+        var matched = command is string && Matches(home, (string)command, out startInTray);
         return new Dictionary<string, object>
         {
-            { "enabled", parsed },
-            { "startInTray", parsed && enabled },
-            { "configuredElsewhere", command != null && !parsed }
+            { "enabled", matched },
+            { "startInTray", matched && startInTray },
+            { "configuredElsewhere", command != null && !matched }
         };
     }
 
