@@ -366,8 +366,7 @@ static class WindowsUpdater
             {
                 // InvalidOperationException carries the user-facing text from Require; anything
                 // else gets the saving message.
-                var internalError = error is InvalidOperationException;
-                var reason = internalError ? error.Message : FailureMessage("saving", error);
+                var reason = error is InvalidOperationException ? error.Message : FailureMessage("saving", error);
                 Changed("error", reason);
                 return Status();
             }

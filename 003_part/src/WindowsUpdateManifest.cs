@@ -60,7 +60,7 @@ static class WindowsUpdateManifest {
         // for at most 90 days, which is 7776000 seconds.
         Require(published > 0 && published <= now+300 && release.Expires > now && release.Expires > published && release.Expires-published <= 7776000, "اطلاعات انتشار منقضی یا نامعتبر است.");
         // The download address must exactly match the fixed release path for this build.
-        Require(release.Url == "https://panel.zalvinex.example/api/app/v1/releases/windows/stable/" + release.Build + "/zip", "نشانی دریافت انتشار مجاز نیست.");
+        Require(release.Url == "https://panel.zalvinex.example" + ReleasePath + "/" + release.Build + "/zip", "نشانی دریافت انتشار مجاز نیست.");
         Require(Regex.IsMatch(release.Hash, "^[0-9a-f]{64}$") && release.Size > 0 && release.Size <= 536870912 && release.Version.Length <= 64, "مشخصات فایل انتشار معتبر نیست.");
         return release;
     }

@@ -35,7 +35,7 @@ internal static class NetworkRecovery
     /// outside 0..255.
     /// </summary>
     private static Guid Key(int family,int role)
-    {return new Guid(0x96A12DB4,(ushort)0x87C9,(ushort)0x40A4,0xA5,0x5D,0xD8,0xF3,0x71,0x89,checked((byte)family),checked((byte)role));}
+    {return new Guid(0x96A12DB4,0x87C9,0x40A4,0xA5,0x5D,0xD8,0xF3,0x71,0x89,checked((byte)family),checked((byte)role));}
     private static void Check(uint result)
     {if(result!=0)throw new InvalidOperationException("WFP error 0x"+result.ToString("X8"));}
     /// <summary>

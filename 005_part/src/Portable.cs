@@ -105,7 +105,7 @@ static class WindowsUpdateManifest {
         // after publishing.
         Require(published > 0 && published <= now + 300 && result.Expires > now && result.Expires > published &&
             result.Expires - published <= 90L * 24 * 3600, "اطلاعات انتشار منقضی یا نامعتبر است.");
-        Require(result.Url == "https://panel.zalvinex.example/api/app/v1/releases/windows/stable/" +
+        Require(result.Url == "https://panel.zalvinex.example" + ReleasePath + "/" +
             result.Build + "/zip", "نشانی دریافت انتشار مجاز نیست.");
         // The hash must be 64 lowercase hex characters (32 bytes), and the size at most 512 *
         // 1048576 = 536,870,912 bytes.
